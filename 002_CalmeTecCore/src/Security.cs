@@ -1,0 +1,91 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace CalmeTec.Core
+{
+	public class Security
+	{
+		private static string _key = "PLACEHOLDER_ENCRYPTION_KEY";
+
+		public static String EncryptString(String Message)
+		{
+			Byte[] Results;
+			System.Text.UTF8Encoding UTF8 = new System.Text.UTF8Encoding();
+
+			// Step 1. We hash the passphrase using MD5
+			// We use the MD5 hash generator as the result is a 128 bit byte array
+			// which is a valid length for the TripleDES encoder we use below
+
+			MD5CryptoServiceProvider HashProvider = new MD5CryptoServiceProvider();
+			byte[] TDESKey = HashProvider.ComputeHash(UTF8.GetBytes(_key));
+
+			// Step 2. Create a new TripleDESCryptoServiceProvider object
+			TripleDESCryptoServiceProvider TDESAlgorithm = new TripleDESCryptoServiceProvider();
+
+			// Step 3. Setup the encoder
+			TDESAlgorithm.Key = TDESKey;
+			TDESAlgorithm.Mode = CipherMode.ECB;
+			TDESAlgorithm.Padding = PaddingMode.PKCS7;
+
+			// Step 4. Convert the input string to a byte[]
+			Byte[] DataToEncrypt = UTF8.GetBytes(Message);
+
+			// Step 5. Attempt to encrypt the string
+			try
+			{
+				ICryptoTransform Encryptor = TDESAlgorithm.CreateEncryptor();
+				Results = Encryptor.TransformFinalBlock(DataToEncrypt, 0, DataToEncrypt.Length);
+			}
+			finally
+			{
+				// Clear the TripleDes and Hashprovider services of any sensitive information
+				TDESAlgorithm.Clear();
+				HashProvider.Clear();
+			}
+
+			// Step 6. Return the encrypted string as a base64 encoded string
+			return Convert.ToBase64String(Results);
+		}
+
+		public static String DecryptString(string message)
+		{
+			Byte[] Results;
+			System.Text.UTF8Encoding UTF8 = new System.Text.UTF8Encoding();
+
+			// Step 1. We hash the passphrase using MD5
+			// We use the MD5 hash generator as the result is a 128 bit byte array
+			// which is a valid length for the TripleDES encoder we use below
+
+			MD5CryptoServiceProvider HashProvider = new MD5CryptoServiceProvider();
+			byte[] TDESKey = HashProvider.ComputeHash(UTF8.GetBytes(_key));
+
+			// Step 2. Create a new TripleDESCryptoServiceProvider object
+			TripleDESCryptoServiceProvider TDESAlgorithm = new TripleDESCryptoServiceProvider();
+
+			// Step 3. Setup the decoder
+			TDESAlgorithm.Key = TDESKey;
+			TDESAlgorithm.Mode = CipherMode.ECB;
+			TDESAlgorithm.Padding = PaddingMode.PKCS7;
+
+			// Step 4. Convert the input string to a byte[]
+			Byte[] DataToDecrypt = Convert.FromBase64String(message);
+
+			// Step 5. Attempt to decrypt the string
+			try
+			{
+				ICryptoTransform Decryptor = TDESAlgorithm.CreateDecryptor();
+				Results = Decryptor.TransformFinalBlock(DataToDecrypt, 0, DataToDecrypt.Length);
+			}
+			finally
+			{
+				// Clear the TripleDes and Hashprovider services of any sensitive information
+				TDESAlgorithm.Clear();
+				HashProvider.Clear();
+			}
+
+			// Step 6. Return the decrypted string in UTF8 format
+			return UTF8.GetString(Results);
+		}
+	}
+}

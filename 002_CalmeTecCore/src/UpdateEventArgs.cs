@@ -1,0 +1,9 @@
+using System;
+
+namespace CalmeTec.Core
+{
+	public class UpdateEventArgs : EventArgs
+	{
+		public string Message { get; set; }
+	}
+}
