@@ -153,7 +153,7 @@ namespace CalmeTec.ViewModel
             try
             {
                 WebUtils u = new WebUtils(new Uri(this.Address));
-                return u.FindAllImages(FindImageType.ImgSrcAndStyleTag, _dir);
+                return u.FindAllImages(FindImageType.All, _dir);
             }
             catch (Exception)
             {

@@ -122,7 +122,7 @@ namespace CalmeTec.ViewModel
                 System.Threading.Thread.Sleep(1000);
 
                 string message = "";
-                bool success = SettingsUtil.ActivateLicense(LicenseText, out message);
+                bool success = SettingsUtil.ActivateLicense(LicenseText, ref message);
 
                 if (success)
                 {

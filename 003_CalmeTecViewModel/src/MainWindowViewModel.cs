@@ -612,7 +612,7 @@ namespace CalmeTec.ViewModel
         private void _checkLicenseWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             string message = "";
-            SettingsUtil.VerifyLicense(SettingsUtil.Current.LicenseCode, out message);
+            SettingsUtil.VerifyLicense(SettingsUtil.Current.LicenseCode, ref message);
             e.Result = message;
         }
 
