@@ -89,11 +89,14 @@ namespace CalmeTec.Core
 		{
 			var jpegFile = new FileInfo(Path.Combine(dirInfo.FullName, "jpegtran_" + image.Original.Name));
 			string output = "";
-			image.Log += string.Format("Running jpegtran: {0} {1}\n\n", Path.Combine(BaseToolFolder, "jpegtran.exe"),
-				string.Format(SettingsUtil.Current.JpegTranParameters, image.Original.FullName, jpegFile.FullName));
-			StartProcess(Path.Combine(BaseToolFolder, "jpegtran.exe"), string.Format(SettingsUtil.Current.JpegTranParameters, image.Original.FullName, jpegFile.FullName), out output);
-			jpegFile.Refresh();
-			image.Log += output;
+			if (SettingsUtil.Current.JpegTranEnable)
+			{
+				image.Log += string.Format("Running jpegtran: {0} {1}\n\n", Path.Combine(BaseToolFolder, "jpegtran.exe"),
+					string.Format(SettingsUtil.Current.JpegTranParameters, image.Original.FullName, jpegFile.FullName));
+				StartProcess(Path.Combine(BaseToolFolder, "jpegtran.exe"), string.Format(SettingsUtil.Current.JpegTranParameters, image.Original.FullName, jpegFile.FullName), out output);
+				jpegFile.Refresh();
+				image.Log += output;
+			}
 			if (jpegFile.Exists && image.Original.Length > jpegFile.Length)
 			{
 				image.Optimized = jpegFile;
@@ -111,25 +114,31 @@ namespace CalmeTec.Core
 		{
 			string output = "";
 			var optipngFile = new FileInfo(Path.Combine(dirInfo.FullName, "optipng_" + image.Original.Name));
-			image.Log += string.Format("Running optipng: {0} {1}\n\n", Path.Combine(BaseToolFolder, "optipng.exe"),
-				string.Format(SettingsUtil.Current.OptiPngParameters, image.Original.FullName, optipngFile.FullName));
-			StartProcess(Path.Combine(BaseToolFolder, "optipng.exe"), string.Format(SettingsUtil.Current.OptiPngParameters, image.Original.FullName, optipngFile.FullName), out output);
-			optipngFile.Refresh();
-			image.Log += "optipng output:\n" + new string('-', 15) + "\n" + output;
-			FileInfo defloptFile = null;
-			if (optipngFile.Exists && optipngFile.Length < image.Original.Length)
+			if (SettingsUtil.Current.OptiPngEnable)
 			{
-				defloptFile = optipngFile.CopyTo(optipngFile.FullName.Replace("optipng_", "deflopt_"), false);
+				image.Log += string.Format("Running optipng: {0} {1}\n\n", Path.Combine(BaseToolFolder, "optipng.exe"),
+					string.Format(SettingsUtil.Current.OptiPngParameters, image.Original.FullName, optipngFile.FullName));
+				StartProcess(Path.Combine(BaseToolFolder, "optipng.exe"), string.Format(SettingsUtil.Current.OptiPngParameters, image.Original.FullName, optipngFile.FullName), out output);
+				optipngFile.Refresh();
+				image.Log += "optipng output:\n" + new string('-', 15) + "\n" + output;
 			}
-			else
+			FileInfo defloptFile = new FileInfo(Path.Combine(dirInfo.FullName, "deflopt_" + image.Original.Name));
+			if (SettingsUtil.Current.DeflOptEnable)
 			{
-				defloptFile = image.Original.CopyTo(Path.Combine(dirInfo.FullName, "deflopt_" + image.Original.Name));
+				if (optipngFile.Exists && optipngFile.Length < image.Original.Length)
+				{
+					defloptFile = optipngFile.CopyTo(optipngFile.FullName.Replace("optipng_", "deflopt_"), false);
+				}
+				else
+				{
+					defloptFile = image.Original.CopyTo(Path.Combine(dirInfo.FullName, "deflopt_" + image.Original.Name));
+				}
+				image.Log += string.Format("Running deflopt: {0} {1}\n\n", Path.Combine(BaseToolFolder, "deflopt.exe"),
+					string.Format(SettingsUtil.Current.DeflOptParameters, image.Original.FullName, optipngFile.FullName));
+				StartProcess(Path.Combine(BaseToolFolder, "deflopt.exe"), string.Format(SettingsUtil.Current.DeflOptParameters, defloptFile.FullName), out output);
+				defloptFile.Refresh();
+				image.Log += "deflopt output:\n" + new string('-', 15) + "\n" + output;
 			}
-			image.Log += string.Format("Running deflopt: {0} {1}\n\n", Path.Combine(BaseToolFolder, "deflopt.exe"),
-				string.Format(SettingsUtil.Current.DeflOptParameters, image.Original.FullName, optipngFile.FullName));
-			StartProcess(Path.Combine(BaseToolFolder, "deflopt.exe"), string.Format(SettingsUtil.Current.DeflOptParameters, defloptFile.FullName), out output);
-			defloptFile.Refresh();
-			image.Log += "deflopt output:\n" + new string('-', 15) + "\n" + output;
 			image.Log += string.Format("{0}\nFinal stats: \n\toriginal: {1} bytes",new string('-', 15), image.Original.Length);
 			if (optipngFile.Exists)
 			{
@@ -141,12 +150,12 @@ namespace CalmeTec.Core
 			}
 			if ((optipngFile.Exists && optipngFile.Length < image.Original.Length) || (defloptFile.Exists && defloptFile.Length < image.Original.Length))
 			{
-				if (optipngFile.Exists && defloptFile.Exists && optipngFile.Length < defloptFile.Length)
+				if (optipngFile.Exists && (!defloptFile.Exists || optipngFile.Length < defloptFile.Length))
 				{
 					image.Optimized = optipngFile;
 					image.ProcessedWith = "optipng";
 				} 
-				else if (optipngFile.Exists && optipngFile.Length > image.Original.Length)
+				else if (!optipngFile.Exists || optipngFile.Length > image.Original.Length)
 				{
 					image.Optimized = defloptFile;
 					image.ProcessedWith = "deflopt";
@@ -169,7 +178,7 @@ namespace CalmeTec.Core
 		{
 			output = "";
 			ProcessStartInfo info = new ProcessStartInfo();
-			info.FileName = "\"" + process + "\"";
+			info.FileName = process;
 			info.Arguments = arguments;
 			info.RedirectStandardOutput = true;
 			info.RedirectStandardError = true;
