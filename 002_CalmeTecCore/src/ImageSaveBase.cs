@@ -68,7 +68,7 @@ namespace CalmeTec.Core
 
 		public override List<string> GetImagesFromUrl()
 		{
-			return null;
+			return new List<string>(new WebUtils(_page).FindAllImages(FindImageType.All).Keys);
 		}
 
 		public override void Dispose()
