@@ -68,6 +68,7 @@ namespace CalmeTec.ViewModel
             }
 
             // Every derived flag reads Status, so all are notified on each change.
+            RaisePropertyChanged("Status");
             RaisePropertyChanged("IsNotStarted");
             RaisePropertyChanged("IsInProgress");
             RaisePropertyChanged("IsFinished");
