@@ -25,12 +25,13 @@ namespace CalmeTec.Tests
             {
                 { "/start.html", Encoding.ASCII.GetBytes("<html><head><meta http-equiv=\"refresh\" content=\"0; url=site/page.html\"></head></html>") },
                 { "/site/page.html", Encoding.ASCII.GetBytes("<html><head><link rel=\"stylesheet\" href=\"css/site.css\" /></head><body>" +
-                    "<img src=\"img/photo.png\" /><img src=\"img/photo.jpg\" /><img src=\"img/missing.png\" />" +
+                    "<img src=\"img/photo.png\" /><img src=\"img/photo.jpg\" /><img src=\"img/missing.png\" /><img src=\"img/logo\" />" +
                     "<div style=\"background:url('img/bg/anim.gif')\"></div></body></html>") },
                 { "/site/css/site.css", Encoding.ASCII.GetBytes("body { background: url(../img/photo.jpg); }") },
                 { "/site/img/photo.png", Data("photo.png") },
                 { "/site/img/photo.jpg", Data("photo.jpg") },
                 { "/site/img/bg/anim.gif", Data("anim.gif") },
+                { "/site/img/logo", Data("icon.png") },
             };
             using (var site = new TestSite(files))
             {
@@ -38,14 +39,16 @@ namespace CalmeTec.Tests
                 var saveFolder = AppFixture.NewFolder();
                 var images = new WebUtils(new Uri(start)).FindAllImages(FindImageType.All, saveFolder);
 
-                var found = new[] { "img/photo.png", "img/photo.jpg", "img/missing.png", "img/bg/anim.gif" }.Select(p => site.Address + "site/" + p);
+                var found = new[] { "img/photo.png", "img/photo.jpg", "img/missing.png", "img/logo", "img/bg/anim.gif" }.Select(p => site.Address + "site/" + p);
                 Assert.Equal(found.OrderBy(u => u), images.Keys.OrderBy(u => u));
                 Assert.Equal(found.OrderBy(u => u), new ClientImageSave(new Uri(start)).GetImagesFromUrl().OrderBy(u => u));
                 Assert.Null(images[site.Address + "site/img/missing.png"]);
                 foreach (var image in images.Where(i => i.Value != null))
                 {
-                    Assert.Equal(Path.Combine(saveFolder, "site", new Uri(image.Key).AbsolutePath.Substring(6)), image.Value);
-                    Assert.Equal(files[new Uri(image.Key).AbsolutePath], File.ReadAllBytes(image.Value));
+                    // An address without an extension is named after the image's format.
+                    var path = new Uri(image.Key).AbsolutePath;
+                    Assert.Equal(Path.Combine(saveFolder, "site", path.Substring(6) + (Path.HasExtension(path) ? "" : ".png")), image.Value);
+                    Assert.Equal(files[path], File.ReadAllBytes(image.Value));
                 }
 
                 // What EnterPageViewModel does with the saved images once the page is read.
@@ -58,7 +61,7 @@ namespace CalmeTec.Tests
                 main.SelectedPath = start;
                 main.SetReadyToOptimize();
                 AppFixture.WaitFor(() => main.IsFinished);
-                Assert.Equal(3, main.ImagesToProcess.Count(i => i.Status == ProcessingStatus.Finished && i.SavedBytes > 0));
+                Assert.Equal(4, main.ImagesToProcess.Count(i => i.Status == ProcessingStatus.Finished && i.SavedBytes > 0));
                 Assert.Equal(start, main.RecentWebPageList.First());
 
                 var apply = new ApplyOptimizationViewModel();
@@ -70,7 +73,7 @@ namespace CalmeTec.Tests
                 apply.Apply();
                 foreach (var img in main.ImagesToProcess)
                 {
-                    var copied = Path.Combine(dest, "site", new Uri(img.OptimizedImage.ImageUrl).AbsolutePath.Substring(6));
+                    var copied = img.OptimizedImage.Original.FullName.Replace(saveFolder, dest);
                     Assert.Equal(File.ReadAllBytes(img.OptimizedImage.Optimized.FullName), File.ReadAllBytes(copied));
                 }
             }
