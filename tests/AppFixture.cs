@@ -20,6 +20,11 @@ namespace CalmeTec.Tests
 
     public class AppFixture
     {
+        /// <summary>
+        /// The test images, copied beside the tests.
+        /// </summary>
+        public static readonly string Data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
+
         public AppFixture()
         {
             // Settings and history go to a fresh folder.

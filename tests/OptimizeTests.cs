@@ -12,8 +12,6 @@ namespace CalmeTec.Tests
     [Collection("App")]
     public class OptimizeTests
     {
-        static readonly string Data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
-
         /// <summary>
         /// A folder of the three kinds, one image in a subfolder, one in an ignored folder, one with
         /// an ignored name and a text file, with the ignore settings that name them.
@@ -25,12 +23,12 @@ namespace CalmeTec.Tests
             SettingsUtil.Current.GlobalIgnoreImage = "*_keep.png";
             var root = AppFixture.NewFolder();
             foreach (var name in new[] { "photo.png", "photo.jpg", "anim.gif" })
-                File.Copy(Path.Combine(Data, name), Path.Combine(root, name));
+                File.Copy(Path.Combine(AppFixture.Data, name), Path.Combine(root, name));
             Directory.CreateDirectory(Path.Combine(root, "sub"));
             Directory.CreateDirectory(Path.Combine(root, "skipped"));
-            File.Copy(Path.Combine(Data, "icon.png"), Path.Combine(root, "sub", "icon.png"));
-            File.Copy(Path.Combine(Data, "icon.png"), Path.Combine(root, "skipped", "icon.png"));
-            File.Copy(Path.Combine(Data, "icon.png"), Path.Combine(root, "icon_keep.png"));
+            File.Copy(Path.Combine(AppFixture.Data, "icon.png"), Path.Combine(root, "sub", "icon.png"));
+            File.Copy(Path.Combine(AppFixture.Data, "icon.png"), Path.Combine(root, "skipped", "icon.png"));
+            File.Copy(Path.Combine(AppFixture.Data, "icon.png"), Path.Combine(root, "icon_keep.png"));
             File.WriteAllText(Path.Combine(root, "notes.txt"), "not an image");
             return root;
         }

@@ -14,7 +14,7 @@ namespace CalmeTec.Tests
     {
         static byte[] Data(string name)
         {
-            return File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name));
+            return File.ReadAllBytes(Path.Combine(AppFixture.Data, name));
         }
 
         [Fact]
