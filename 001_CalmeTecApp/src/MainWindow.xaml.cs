@@ -42,8 +42,10 @@ namespace CalmeTec.App
             });
 
             // Preview events tunnel from the window down, so the window decides on file drops
-            // before any child control sees them.
+            // before any child control sees them. DragOver gets the same check, so a refused drag
+            // is never dropped.
             this.PreviewDragEnter += new DragEventHandler(MainWindow_PreviewDragEnter);
+            this.PreviewDragOver += new DragEventHandler(MainWindow_PreviewDragEnter);
             this.PreviewDrop += new DragEventHandler(MainWindow_PreviewDrop);
         }
 
@@ -62,7 +64,7 @@ namespace CalmeTec.App
 
         private void MainWindow_PreviewDragEnter(object sender, DragEventArgs e)
         {
-            bool dropok = true;
+            bool dropok = false;
             if (e.Data.GetDataPresent(DataFormats.FileDrop, true))
             {
                 String[] paths = (String[])e.Data.GetData(DataFormats.FileDrop, true);
@@ -73,9 +75,9 @@ namespace CalmeTec.App
                     dropok = false;
                 }
 
-                // A drop is accepted only for an existing folder that PathUtils allows or an
-                // existing file that PathUtils allows; only the first dropped path is checked.
-                if ((Directory.Exists(paths[0]) && PathUtils.IsFolderAllowed(paths[0])) ||
+                // A single dropped path is accepted only for an existing folder that PathUtils
+                // allows or an existing file that PathUtils allows.
+                else if ((Directory.Exists(paths[0]) && PathUtils.IsFolderAllowed(paths[0])) ||
                     (File.Exists(paths[0]) && PathUtils.IsFileAllowed(paths[0])))
                 {
                     dropok = true;
