@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using CalmeTec.Core;
 using CalmeTec.ViewModel;
 using GalaSoft.MvvmLight.Messaging;
@@ -57,7 +58,13 @@ namespace CalmeTec.Tests
         {
             var root = LayOutFolder();
             var before = Contents(root);
-            var main = Optimize(root);
+            var main = ViewModelInstances.GetMainPageInstance();
+            var idle = new List<bool>();
+            System.ComponentModel.PropertyChangedEventHandler recordIdle = (s, e) => { if (e.PropertyName == "IsIdle") idle.Add(main.IsIdle); };
+            main.PropertyChanged += recordIdle;
+            Optimize(root);
+            main.PropertyChanged -= recordIdle;
+            Assert.Equal(new[] { false, true }, idle);
 
             var expected = new Dictionary<string, string>
             {
@@ -108,6 +115,45 @@ namespace CalmeTec.Tests
         }
 
         [Fact]
+        public void ChoosingAnotherFolderDuringARunOptimizesBothListsEachIntoItsTemporaryFolder()
+        {
+            AppFixture.ResetSettings();
+            var first = AppFixture.NewFolder();
+            var second = AppFixture.NewFolder();
+            for (int i = 0; i < 8; i++)
+            {
+                File.Copy(Path.Combine(AppFixture.Data, "photo.png"), Path.Combine(first, i + ".png"));
+                File.Copy(Path.Combine(AppFixture.Data, "photo.png"), Path.Combine(second, i + ".png"));
+            }
+            var main = ViewModelInstances.GetMainPageInstance();
+            main.SelectedPath = first;
+            var images = main.ImagesToProcess.ToList();
+            AppFixture.WaitFor(() => images.Any(i => i.Status == ProcessingStatus.InProgress));
+            main.SelectedPath = second;
+            images.AddRange(main.ImagesToProcess);
+            AppFixture.WaitFor(() => images.All(i => i.Status == ProcessingStatus.Finished));
+            // Both runs see the end within half a second.
+            System.Threading.Thread.Sleep(1500);
+            Assert.All(images, i => Assert.StartsWith(Path.Combine(Path.GetTempPath(), "CalmeTec_"), i.OptimizedImage.Optimized.FullName));
+            Assert.Equal(8, Directory.GetFiles(first).Length);
+            Assert.Equal(8, Directory.GetFiles(second).Length);
+        }
+
+        [Fact]
+        public void AToolThatWritesMuchToItsErrorOutputStillFinishes()
+        {
+            AppFixture.ResetSettings();
+            // optipng reports every trial on its error output, here for two passes.
+            SettingsUtil.Current.OptiPngParameters = "-o7 -zm1-9 -full -v -simulate \"{0}\" \"{0}\"";
+            var root = AppFixture.NewFolder();
+            File.Copy(Path.Combine(AppFixture.Data, "icon.png"), Path.Combine(root, "icon.png"));
+            var png = Optimize(root).ImagesToProcess.Single();
+            Assert.Equal("deflopt", png.ProcessedWith);
+            Assert.Equal(2, Regex.Matches(png.OptimizedImage.Log, "Trying:").Count);
+            AppFixture.ResetSettings();
+        }
+
+        [Fact]
         public void ApplyCopiesToAFolderOrOverwritesTheOriginalsThatSaveEnough()
         {
             var root = LayOutFolder();
@@ -126,7 +172,12 @@ namespace CalmeTec.Tests
 
             main = Optimize(root);
             var threshold = Image(main, "anim.gif").SavedPercentage.Value;
-            new ApplyOptimizationViewModel { MinImprovement = threshold }.Apply();
+            // A folder chosen before switching to overwriting is not copied to.
+            var replace = new ApplyOptimizationViewModel { CopyToFolder = true, PathToCopyShort = AppFixture.NewFolder(), MinImprovement = threshold };
+            replace.ReplaceExistingImages = true;
+            replace.CopyToFolder = false;
+            replace.Apply();
+            Assert.Empty(Directory.GetFileSystemEntries(replace.PathToCopyShort));
             foreach (var img in main.ImagesToProcess)
             {
                 var original = img.OptimizedImage.Original.FullName;

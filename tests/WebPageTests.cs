@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using CalmeTec.Core;
 using CalmeTec.ViewModel;
@@ -50,6 +51,14 @@ namespace CalmeTec.Tests
                     Assert.Equal(Path.Combine(saveFolder, "site", path.Substring(6) + (Path.HasExtension(path) ? "" : ".png")), image.Value);
                     Assert.Equal(files[path], File.ReadAllBytes(image.Value));
                 }
+
+                // A relative address that the page holds twice becomes absolute once; an inline
+                // image has no address.
+                var photo = site.Address + "site/img/photo.png";
+                Assert.Equal("<img src=\"" + photo + "\" /><img src=\"" + photo + "\" />",
+                    new WebUtils(new Uri(start.Replace("start", "site/page"))).ReplaceRelativePaths("<img src=\"img/photo.png\" /><img src=\"img/photo.png\" />"));
+                Assert.Null(typeof(ImageSaveBase).GetMethod("ToAbsolute", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(new ClientImageSave(new Uri(start)), new object[] { "data:image/png;base64,iVBORw0KGgo=" }));
 
                 // What EnterPageViewModel does with the saved images once the page is read.
                 var main = ViewModelInstances.GetMainPageInstance();

@@ -155,7 +155,7 @@ namespace CalmeTec.Core
 					image.Optimized = optipngFile;
 					image.ProcessedWith = "optipng";
 				} 
-				else if (!optipngFile.Exists || optipngFile.Length > image.Original.Length)
+				else if (!optipngFile.Exists || optipngFile.Length >= image.Original.Length)
 				{
 					image.Optimized = defloptFile;
 					image.ProcessedWith = "deflopt";
@@ -184,12 +184,16 @@ namespace CalmeTec.Core
 			info.RedirectStandardError = true;
 			info.UseShellExecute = false;
 			info.CreateNoWindow = true;
-			var proc = Process.Start(info);
-			var outputText = proc.StandardOutput.ReadToEnd();
-			var errorText = proc.StandardError.ReadToEnd();
-			proc.WaitForExit();
-			output = outputText + errorText;
-			return proc.ExitCode;
+			using (var proc = Process.Start(info))
+			{
+				// The error output is read at the same time, so a tool that fills it is not blocked
+				// while its standard output is still open.
+				var errorText = proc.StandardError.ReadToEndAsync();
+				var outputText = proc.StandardOutput.ReadToEnd();
+				proc.WaitForExit();
+				output = outputText + errorText.Result;
+				return proc.ExitCode;
+			}
 		}
 	}
 }

@@ -39,7 +39,7 @@ namespace CalmeTec.Core
 			}
 			else if (contentUrl.StartsWith("/"))
 			{
-				return originalUri.Scheme + "://" + originalUri.Host + contentUrl;
+				return originalUri.Scheme + "://" + originalUri.Authority + contentUrl;
 			}
 			else if (contentUrl.StartsWith("http://", StringComparison.InvariantCultureIgnoreCase) || contentUrl.StartsWith("https://", StringComparison.InvariantCultureIgnoreCase))
 			{
@@ -47,7 +47,8 @@ namespace CalmeTec.Core
 			}
 			else
 			{
-				if (Uri.TryCreate(originalUri, new Uri(contentUrl, UriKind.Relative), out wUri))
+				Uri relativeUri;
+				if (Uri.TryCreate(contentUrl, UriKind.Relative, out relativeUri) && Uri.TryCreate(originalUri, relativeUri, out wUri))
 				{
 					return wUri.ToString();
 				}

@@ -245,8 +245,8 @@ namespace CalmeTec.Core
             try
             {
                 if (contentUrl.StartsWith("//")) { return baseUrl.Scheme + ":" + contentUrl; }
-                // Only scheme and host are kept, so a non-default port on the base is dropped.
-                if (contentUrl.StartsWith("/")) { return baseUrl.Scheme + "://" + baseUrl.Host + contentUrl; }
+                // Scheme, host and a non-default port are kept from the base.
+                if (contentUrl.StartsWith("/")) { return baseUrl.Scheme + "://" + baseUrl.Authority + contentUrl; }
                 if (contentUrl.StartsWith("http://", StringComparison.InvariantCultureIgnoreCase) || contentUrl.StartsWith("https://", StringComparison.InvariantCultureIgnoreCase))
                 {
                     return contentUrl;
@@ -449,9 +449,9 @@ namespace CalmeTec.Core
                 var transformed = ToAbsolute(foundLink);
                 if (transformed != null)
                 {
-                    // Every occurrence of the link text in the page is replaced, not only the one
-                    // inside this tag.
-                    pageContent = pageContent.Replace(foundLink, transformed);
+                    // Every occurrence of this tag in the page is replaced, so a link that the page
+                    // holds twice is made absolute once.
+                    pageContent = pageContent.Replace(match.Value, match.Value.Replace(foundLink, transformed));
                 }
             }
 

@@ -126,12 +126,12 @@ namespace CalmeTec.ViewModel
         }
 
         /// <summary>
-        /// Passes PathToCopyShort even when replacing. ApplyOptimization overwrites only when it is
-        /// empty, so a folder chosen earlier makes it copy instead.
+        /// Passes the folder only when copying is chosen, so ApplyOptimization overwrites the
+        /// originals otherwise, even if a folder was chosen earlier.
         /// </summary>
         public void Apply()
         {
-            ViewModelInstances.GetMainPageInstance().ApplyOptimization(PathToCopyShort, this.MinImprovement);
+            ViewModelInstances.GetMainPageInstance().ApplyOptimization(CopyToFolder ? PathToCopyShort : null, this.MinImprovement);
         }
     }
 }

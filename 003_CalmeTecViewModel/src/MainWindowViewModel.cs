@@ -205,6 +205,7 @@ namespace CalmeTec.ViewModel
             set
             {
                 _isInProgress = value;
+                _isIdle = !value;
                 RaisePropertyChanged("IsInProgress");
                 RaisePropertyChanged("IsFinishedOrInProgress");
                 RaisePropertyChanged("IsIdle");
@@ -299,9 +300,11 @@ namespace CalmeTec.ViewModel
             RefreshHistory();
 
             OptimizationStarted();
-            Thread refreshUIThread = new Thread(RefreshUI) { IsBackground = true };
+            // The run works on the images listed now; the list may change on this thread meanwhile.
+            var images = _imageToProcess.ToList();
+            Thread refreshUIThread = new Thread(() => RefreshUI(images)) { IsBackground = true };
             refreshUIThread.Start();
-            Thread processImgsThread = new Thread(ProcessImages) { IsBackground = true };
+            Thread processImgsThread = new Thread(() => ProcessImages(images)) { IsBackground = true };
             processImgsThread.Start();
         }
 
@@ -335,9 +338,9 @@ namespace CalmeTec.ViewModel
         /// Polls once a second while any image is not started or in progress, then raises the three
         /// properties once more so the final counts are shown.
         /// </summary>
-        private void RefreshUI()
+        private void RefreshUI(List<OptimizedImageViewModel> images)
         {
-            while (_imageToProcess.Count(img => img.Status == ProcessingStatus.NotStarted || img.Status == ProcessingStatus.InProgress) > 0)
+            while (images.Count(img => img.Status == ProcessingStatus.NotStarted || img.Status == ProcessingStatus.InProgress) > 0)
             {
                 RaisePropertyChanged("ProgressStatus");
                 RaisePropertyChanged("SavedStats");
@@ -355,7 +358,7 @@ namespace CalmeTec.ViewModel
             set;
         }
 
-        private void ProcessImages()
+        private void ProcessImages(List<OptimizedImageViewModel> images)
         {
             HasStatus = true;
             try
@@ -385,7 +388,8 @@ namespace CalmeTec.ViewModel
                     di = new FileInfo(SelectedPath).Directory;
                 }
 
-                this.calmeTecr = new ImageOptimizer(di);
+                // Each run's workers keep its own optimizer, whatever run starts later.
+                var optimizer = this.calmeTecr = new ImageOptimizer(di);
 
                 _watch = new Stopwatch();
                 _watch.Start();
@@ -397,18 +401,18 @@ namespace CalmeTec.ViewModel
                 for (int i = 0; i < 4; i++)
                 {
                     var thread = new BackgroundWorker();
-                    thread.DoWork += ProcessImage;
+                    thread.DoWork += (sender, e) => ProcessImage(optimizer, e);
                     bgw.Add(thread);
                 }
 
                 // Process all images on separate threads
-                while (_imageToProcess.Count(i => i.Status == ProcessingStatus.NotStarted) > 0)
+                while (images.Count(i => i.Status == ProcessingStatus.NotStarted) > 0)
                 {
                     foreach (var th in bgw)
                     {
                         if (!th.IsBusy)
                         {
-                            var p = _imageToProcess.FirstOrDefault(img => img.Status == ProcessingStatus.NotStarted);
+                            var p = images.FirstOrDefault(img => img.Status == ProcessingStatus.NotStarted);
                             if (p != null)
                             {
                                 // The status becomes InProgress before the worker starts, so the
@@ -428,7 +432,7 @@ namespace CalmeTec.ViewModel
 
                 // The dispatch loop ends once nothing is NotStarted; this second loop waits for
                 // the last images to leave InProgress before the clock stops.
-                while (_imageToProcess.Count(i => i.Status == ProcessingStatus.InProgress) > 0)
+                while (images.Count(i => i.Status == ProcessingStatus.InProgress) > 0)
                 {
                     Thread.Sleep(500);
                 }
@@ -452,9 +456,9 @@ namespace CalmeTec.ViewModel
             }
         }
 
-        private void ProcessImage(object sender, DoWorkEventArgs e)
+        private void ProcessImage(ImageOptimizer optimizer, DoWorkEventArgs e)
         {
-            (e.Argument as OptimizedImageViewModel).StartOptimization(calmeTecr);
+            (e.Argument as OptimizedImageViewModel).StartOptimization(optimizer);
             e.Result = e.Argument as OptimizedImageViewModel;
         }
 

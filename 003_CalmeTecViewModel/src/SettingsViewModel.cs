@@ -252,6 +252,9 @@ namespace CalmeTec.ViewModel
                 SettingsUtil.Current = SettingsUtil.ReadSettingsFromFile();
                 SettingsUtil.Current.LicenseCode = license;
                 SettingsUtil.SaveSettingsToFile();
+                // The open options show and later save the reverted values.
+                _sett = SettingsUtil.Current.Clone();
+                RaisePropertyChanged(string.Empty);
             }
         }
     }
