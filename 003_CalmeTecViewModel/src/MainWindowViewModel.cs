@@ -27,7 +27,6 @@ namespace CalmeTec.ViewModel
         private bool _isIdle;
         private bool _hasStatus;
         private Stopwatch _watch;
-        private ImageOptimizer calmeTecr;
         private ObservableCollection<OptimizedImageViewModel> _imageToProcess = new ObservableCollection<OptimizedImageViewModel>();
 
         /// <summary>
@@ -389,7 +388,7 @@ namespace CalmeTec.ViewModel
                 }
 
                 // Each run's workers keep its own optimizer, whatever run starts later.
-                var optimizer = this.calmeTecr = new ImageOptimizer(di);
+                var optimizer = new ImageOptimizer(di);
 
                 _watch = new Stopwatch();
                 _watch.Start();
