@@ -66,16 +66,16 @@ namespace CalmeTec.Core
 
 		private void OptimizeGIF(OptimizedImage image, DirectoryInfo dirInfo)
 		{
-			var optipngFile = image.Original.CopyTo(Path.Combine(dirInfo.FullName, "gifsicle_" + image.Original.Name));
+			var gifsicleFile = image.Original.CopyTo(Path.Combine(dirInfo.FullName, "gifsicle_" + image.Original.Name));
 			string output = "";
 			image.Log += string.Format("Running gifsicle: {0} {1}\n\n", Path.Combine(BaseToolFolder, "gifsicle.exe"),
-				string.Format(SettingsUtil.Current.GifsicleParameters, image.Original.FullName, optipngFile.FullName));
-			StartProcess(Path.Combine(BaseToolFolder, "gifsicle.exe"), string.Format(SettingsUtil.Current.GifsicleParameters, image.Original.FullName, optipngFile.FullName), out output);
-			optipngFile.Refresh();
+				string.Format(SettingsUtil.Current.GifsicleParameters, image.Original.FullName, gifsicleFile.FullName));
+			StartProcess(Path.Combine(BaseToolFolder, "gifsicle.exe"), string.Format(SettingsUtil.Current.GifsicleParameters, image.Original.FullName, gifsicleFile.FullName), out output);
+			gifsicleFile.Refresh();
 			image.Log += "gifsicle output:\n" + new string('-', 15) + "\n" + output;
-			if (optipngFile.Exists && image.Original.Length > optipngFile.Length)
+			if (gifsicleFile.Exists && image.Original.Length > gifsicleFile.Length)
 			{
-				image.Optimized = optipngFile;
+				image.Optimized = gifsicleFile;
 				image.ProcessedWith = "gifsicle";
 			}
 			else

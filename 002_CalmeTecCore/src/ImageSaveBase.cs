@@ -32,7 +32,7 @@ namespace CalmeTec.Core
 		protected string ToAbsolute(string contentUrl)
 		{
 			var originalUri = _page;
-			Uri wUri = null;
+			Uri resultUri = null;
 			if (contentUrl.StartsWith("//"))
 			{
 				return originalUri.Scheme + ":" + contentUrl;
@@ -48,9 +48,9 @@ namespace CalmeTec.Core
 			else
 			{
 				Uri relativeUri;
-				if (Uri.TryCreate(contentUrl, UriKind.Relative, out relativeUri) && Uri.TryCreate(originalUri, relativeUri, out wUri))
+				if (Uri.TryCreate(contentUrl, UriKind.Relative, out relativeUri) && Uri.TryCreate(originalUri, relativeUri, out resultUri))
 				{
-					return wUri.ToString();
+					return resultUri.ToString();
 				}
 			}
 			return null;

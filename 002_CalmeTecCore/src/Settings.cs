@@ -81,8 +81,7 @@ namespace CalmeTec.Core
 		{
 			if (!File.Exists(SETTINGS_FILENAME))
 			{
-				var settingsDefaults = CreateDefault();
-				return settingsDefaults;
+				return CreateDefault();
 			}
 			try
 			{
@@ -133,9 +132,9 @@ namespace CalmeTec.Core
 
 		private static Settings ReadAndDecryptSettings()
 		{
-			var sEncr = File.ReadAllText(SETTINGS_FILENAME);
-			var s = Security.DecryptString(sEncr);
-			using (var ms = new MemoryStream(Convert.FromBase64String(s)))
+			var encryptedText = File.ReadAllText(SETTINGS_FILENAME);
+			var base64Text = Security.DecryptString(encryptedText);
+			using (var ms = new MemoryStream(Convert.FromBase64String(base64Text)))
 			{
 				var ser = new XmlSerializer(typeof(Settings));
 				return (Settings)ser.Deserialize(ms);

@@ -145,8 +145,8 @@ namespace CalmeTec.Core
             List<string> result = new List<string>();
 
             // Matches any link tag with an href; only hrefs containing ".css" are used below.
-            string imgRegex = "<link[^>]*?href\\s*=\\s*[\"']?([^'\" >]+?)[ '\"][^>]*?>";
-            MatchCollection matches = Regex.Matches(content, imgRegex, RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            string cssRegex = "<link[^>]*?href\\s*=\\s*[\"']?([^'\" >]+?)[ '\"][^>]*?>";
+            MatchCollection matches = Regex.Matches(content, cssRegex, RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
             List<string> cssLinks = new List<string>();
             foreach (Match match in matches)
@@ -457,9 +457,9 @@ namespace CalmeTec.Core
 
             // style='background:url(...)' 
             string urlRegex = "url\\((.*?)\\)";
-            MatchCollection matches2 = Regex.Matches(pageContent, urlRegex, RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            MatchCollection urlMatches = Regex.Matches(pageContent, urlRegex, RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
-            foreach (Match match in matches2)
+            foreach (Match match in urlMatches)
             {
                 var foundLink = match.Groups[1].Value;
                 // find actual placed image, not command orso
@@ -477,9 +477,9 @@ namespace CalmeTec.Core
 
             // find css relative links
             string cssRegex = "<link[^>]*?href\\s*=\\s*[\"']?([^'\" >]+?)[ '\"][^>]*?>";
-            MatchCollection matches3 = Regex.Matches(pageContent, cssRegex, RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            MatchCollection cssMatches = Regex.Matches(pageContent, cssRegex, RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
-            foreach (Match match in matches3)
+            foreach (Match match in cssMatches)
             {
                 var foundLink = match.Groups[1].Value;
                 // Only stylesheet links are rewritten; other link tags such as icons keep their
@@ -496,9 +496,9 @@ namespace CalmeTec.Core
 
             // find javascript relative links
             string jsRegex = "<script[^>]*?src\\s*=\\s*[\"']?([^'\" >]+?)[ '\"][^>]*?>";
-            MatchCollection matches4 = Regex.Matches(pageContent, jsRegex, RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            MatchCollection jsMatches = Regex.Matches(pageContent, jsRegex, RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
-            foreach (Match match in matches4)
+            foreach (Match match in jsMatches)
             {
                 var foundLink = match.Groups[1].Value;
                 var transformed = ToAbsolute(foundLink);
