@@ -126,15 +126,15 @@ namespace CalmeTec.ViewModel
             }
             else if (images.Count > 0)
             {
-                foreach (KeyValuePair<string, string> s in images)
+                foreach (KeyValuePair<string, string> image in images)
                 {
                     // Entries with an empty value are skipped; key and value go to OptimizedImage
                     // in swapped order.
-                    if (!string.IsNullOrEmpty(s.Value))
+                    if (!string.IsNullOrEmpty(image.Value))
                     {
                         ViewModelInstances.GetMainPageInstance().ImagesToProcess.Add(
                             new OptimizedImageViewModel(
-                                new OptimizedImage(s.Value, s.Key)));
+                                new OptimizedImage(image.Value, image.Key)));
                     }
                 }
 
@@ -152,8 +152,8 @@ namespace CalmeTec.ViewModel
         {
             try
             {
-                WebUtils u = new WebUtils(new Uri(this.Address));
-                return u.FindAllImages(FindImageType.All, _dir);
+                WebUtils webUtils = new WebUtils(new Uri(this.Address));
+                return webUtils.FindAllImages(FindImageType.All, _dir);
             }
             catch (Exception)
             {

@@ -394,33 +394,33 @@ namespace CalmeTec.ViewModel
                 _watch.Start();
 
                 // Process all images on separate threads
-                List<BackgroundWorker> bgw = new List<BackgroundWorker>();
+                List<BackgroundWorker> workers = new List<BackgroundWorker>();
                 // At most 4 images are processed at once: one per worker, each taking the next
                 // NotStarted image only when it is idle.
                 for (int i = 0; i < 4; i++)
                 {
-                    var thread = new BackgroundWorker();
-                    thread.DoWork += (sender, e) => ProcessImage(optimizer, e);
-                    bgw.Add(thread);
+                    var worker = new BackgroundWorker();
+                    worker.DoWork += (sender, e) => ProcessImage(optimizer, e);
+                    workers.Add(worker);
                 }
 
                 // Process all images on separate threads
                 while (images.Count(i => i.Status == ProcessingStatus.NotStarted) > 0)
                 {
-                    foreach (var th in bgw)
+                    foreach (var worker in workers)
                     {
-                        if (!th.IsBusy)
+                        if (!worker.IsBusy)
                         {
-                            var p = images.FirstOrDefault(img => img.Status == ProcessingStatus.NotStarted);
-                            if (p != null)
+                            var image = images.FirstOrDefault(img => img.Status == ProcessingStatus.NotStarted);
+                            if (image != null)
                             {
                                 // The status becomes InProgress before the worker starts, so the
                                 // next FirstOrDefault cannot hand the same image to a second
                                 // worker.
-                                lock (p)
+                                lock (image)
                                 {
-                                    p.Status = ProcessingStatus.InProgress;
-                                    th.RunWorkerAsync(p);
+                                    image.Status = ProcessingStatus.InProgress;
+                                    worker.RunWorkerAsync(image);
                                 }
                             }
                         }
@@ -458,7 +458,7 @@ namespace CalmeTec.ViewModel
         private void ProcessImage(ImageOptimizer optimizer, DoWorkEventArgs e)
         {
             (e.Argument as OptimizedImageViewModel).StartOptimization(optimizer);
-            e.Result = e.Argument as OptimizedImageViewModel;
+            e.Result = e.Argument;
         }
 
         public string TimeToComplete
@@ -535,8 +535,8 @@ namespace CalmeTec.ViewModel
             {
                 int notStarted = _imageToProcess.Count(img => img.Status == ProcessingStatus.NotStarted);
                 int inProgress = _imageToProcess.Count(img => img.Status == ProcessingStatus.InProgress);
-                int Finished = _imageToProcess.Count(img => img.Status == ProcessingStatus.Finished);
-                return String.Format("Not started: {0}, In progress: {1}; Finished: {2}", notStarted, inProgress, Finished);
+                int finished = _imageToProcess.Count(img => img.Status == ProcessingStatus.Finished);
+                return String.Format("Not started: {0}, In progress: {1}; Finished: {2}", notStarted, inProgress, finished);
             }
         }
 

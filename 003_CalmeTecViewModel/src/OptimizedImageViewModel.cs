@@ -411,11 +411,11 @@ namespace CalmeTec.ViewModel
         /// </summary>
         internal void CopyTo(string destFolder, string basePath)
         {
-            var destImg = new DirectoryInfo(_imgToOptimize.Original.DirectoryName.Replace(basePath, destFolder));
-            if (!destImg.Exists)
-                ImageOptimizer.CreateDirectoryRecursive(destImg);
+            var destDir = new DirectoryInfo(_imgToOptimize.Original.DirectoryName.Replace(basePath, destFolder));
+            if (!destDir.Exists)
+                ImageOptimizer.CreateDirectoryRecursive(destDir);
 
-            _imgToOptimize.Optimized.CopyTo(Path.Combine(destImg.FullName, _imgToOptimize.Original.Name), true);
+            _imgToOptimize.Optimized.CopyTo(Path.Combine(destDir.FullName, _imgToOptimize.Original.Name), true);
             _imgToOptimize.Optimized.Refresh();
             _imgToOptimize.Original.Refresh();
 
@@ -425,11 +425,11 @@ namespace CalmeTec.ViewModel
         /// <summary>
         /// Any exception becomes Error status, with its text stored as the log.
         /// </summary>
-        internal void StartOptimization(ImageOptimizer calmeTecr)
+        internal void StartOptimization(ImageOptimizer optimizer)
         {
             try
             {
-                calmeTecr.OptimizeImage(this._imgToOptimize);
+                optimizer.OptimizeImage(this._imgToOptimize);
                 this.Status = ProcessingStatus.Finished;
             }
             catch (Exception ex)
