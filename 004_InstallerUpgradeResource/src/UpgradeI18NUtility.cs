@@ -39,8 +39,7 @@ namespace InstallerUpgrade.Resource
         public static string BaseGet(string english, params object[] args)
         {
             string text = GetMessageValue(english);
-            string temp = string.Format(text, args);
-            return temp;
+            return string.Format(text, args);
         }
 
         private static void InitResourceManager()
